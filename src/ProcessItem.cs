@@ -42,7 +42,7 @@ namespace Perforator
             }
             catch(IOException)
             {
-                _mediaControl = null;
+                // No section to open: the item stays detached.
             }
         }
 
