@@ -184,15 +184,15 @@ namespace Perforator
         /// </summary>
         private bool? GetCheckState(bool isChecked)
         {
-            return isChecked ? true : false;
+            return isChecked;
         }
 
         /// <summary>
         /// Null (indeterminate) maps to false, the same as unchecked.
         /// </summary>
-        private bool GetToggleState(bool? c)
+        private bool GetToggleState(bool? isChecked)
         {
-            return c == true ? true : false;
+            return isChecked == true;
         }      
 
         public bool? DirtyRegionOverlayEnabled
