@@ -480,9 +480,7 @@ namespace Perforator
             // detaches any attached process, so a refresh always leaves nothing attached.
             ProcessList.Items.Clear();
 
-            Process[] processList = Process.GetProcesses();
-
-            foreach(Process p in processList)
+            foreach(Process p in Process.GetProcesses())
             {
                 // Only processes for which MediaControl.CanAttach returns true are listed; others
                 // are skipped.
