@@ -456,7 +456,7 @@ namespace Perforator
 
         #endregion
 
-        #region Inotify
+        #region INotifyPropertyChanged
         
         public event PropertyChangedEventHandler PropertyChanged;
 
